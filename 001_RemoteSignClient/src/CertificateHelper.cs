@@ -26,26 +26,27 @@ public static class CertificateHelper
 
         // The library is loaded and finalized inside this call, so each call pays the full load
         // cost and no handle outlives it.
-        using (Pkcs11 pkcs11 = new Pkcs11(pkcs11LibraryPath, AppType.SingleThreaded))
+        var factories = new Pkcs11InteropFactories();
+        using (IPkcs11Library pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.SingleThreaded))
         {
-            List<Slot> slotList = pkcs11.GetSlotList(SlotsType.WithTokenPresent);
+            List<ISlot> slotList = pkcs11.GetSlotList(SlotsType.WithTokenPresent);
 
             foreach (var slot in slotList)
             {
-                using (Session session = slot.OpenSession(SessionType.ReadOnly))
+                using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                 {
-                    var searchTemplate = new List<ObjectAttribute>
+                    var searchTemplate = new List<IObjectAttribute>
                     {
-                        new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)
+                        factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)
                     };
 
-                    List<ObjectHandle> foundObjects = session.FindAllObjects(searchTemplate);
+                    List<IObjectHandle> foundObjects = session.FindAllObjects(searchTemplate);
 
                     foreach (var obj in foundObjects)
                     {
                         // Only CKA_VALUE is requested, so attrs holds exactly one attribute and
                         // index 0 is the DER certificate body.
-                        List<ObjectAttribute> attrs = session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_VALUE });
+                        List<IObjectAttribute> attrs = session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_VALUE });
                         byte[] certBytes = attrs[0].GetValueAsByteArray();
 
                         X509Certificate2 cert = new X509Certificate2(certBytes);

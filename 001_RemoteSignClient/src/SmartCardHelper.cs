@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PCSC;
-using PCSC.Iso7816;
 
 public static class SmartCardHelper
 {

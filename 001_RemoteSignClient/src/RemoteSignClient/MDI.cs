@@ -376,12 +376,12 @@ namespace RemoteSignClient
 
                         DateTime parsedValidityExp = cert.NotAfter;
                         // Formatting to yyyy-MM-dd and parsing back drops the time of day, so
-                        // expiry is compared against midnight at the start of the NotAfter day. A
-                        // certificate that expires later today already shows as expired. If
-                        // parsing failed, valid would stay true.
+                        // the NotAfter day is compared with today's date: a certificate that
+                        // expires later today still shows as valid. If parsing failed, valid
+                        // would stay true.
                         if (DateTime.TryParse(cert.NotAfter.ToString("yyyy-MM-dd"), out parsedValidityExp))
                         {
-                            if (parsedValidityExp < DateTime.Now)
+                            if (parsedValidityExp < DateTime.Today)
                             {
                                 valid = false;
                             }

@@ -19,7 +19,7 @@ namespace RemoteSignClient.Helper
 
     public static class DependencyHelper
     {
-        private const string SertifikaDeposuUrl = "https://depo.kamusm.gov.tr/depo/SertifikaDeposu.svt";
+        private static string SertifikaDeposuUrl => Properties.Settings.Default.SertifikaDeposuUrl;
 
         public static DependencyCheckResult CheckJava()
         {

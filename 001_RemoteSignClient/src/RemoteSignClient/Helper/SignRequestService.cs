@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RemoteSignClient.Models;
 
@@ -77,6 +79,26 @@ namespace RemoteSignClient.Helper
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Posts one signed request to {SignApiEndpoint}/signresponse; false when the send fails or
+        /// the server does not answer with success.
+        /// </summary>
+        internal async Task<bool> SendSignResponseAsync(SignResponseModel response)
+        {
+            string url = BaseUrl + "/signresponse";
+            try
+            {
+                var content = new StringContent(JsonConvert.SerializeObject(response), Encoding.UTF8, "application/json");
+                var result = await _httpClient.PostAsync(url, content).ConfigureAwait(false);
+                return result.IsSuccessStatusCode;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("SignRequestService.SendSignResponseAsync", ex.Message);
+                return false;
+            }
         }
 
         private DateTime? TryParseDate(JToken token)
