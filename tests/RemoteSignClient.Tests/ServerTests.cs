@@ -28,7 +28,7 @@ namespace RemoteSignClient.Tests
         }
 
         /// <summary>A one-answer HTTP server on localhost for the shapes the stand-in does not answer.</summary>
-        private static HttpListener Answer(int status, string body, List<string> seen)
+        internal static HttpListener Answer(int status, string body, List<string> seen)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:19881/");

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Mono.Security.X509.Extensions;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
+using RemoteSignClient.Properties;
 using Xunit;
 
 namespace RemoteSignClient.Tests
@@ -120,6 +121,47 @@ namespace RemoteSignClient.Tests
                 {
                     session.DestroyObject(endsToday);
                 }
+            }
+        }
+
+        [Fact]
+        public void Poll_OpensSignListWithTheRequestsForTheFirstCertificatesVkn()
+        {
+            var seen = new List<string>();
+            object before = Settings.Default["SignApiEndpoint"];
+            Settings.Default["SignApiEndpoint"] = "http://localhost:19881";
+            try
+            {
+                using (ServerTests.Answer(200, "[{\"kayit_id\": \"5\", \"musteri_sign_xml\": \"<a/>\"}]", seen))
+                {
+                    var mdi = new MDI();
+                    List<string> dialog = null;
+                    var watcher = new Timer { Interval = 50 };
+                    watcher.Tick += (s, e) =>
+                    {
+                        var shown = Application.OpenForms.OfType<frmSignList>().FirstOrDefault(f => f.Visible);
+                        if (shown == null) return;
+                        dialog = Texts(shown);
+                        watcher.Stop();
+                        shown.Close();
+                    };
+                    watcher.Start();
+                    typeof(MDI).GetMethod("tmrSignControl_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mdi, new object[] { null, EventArgs.Empty });
+                    for (int i = 0; i < 250 && dialog == null; i++)
+                    {
+                        Application.DoEvents();
+                        System.Threading.Thread.Sleep(20);
+                    }
+                    mdi.Close();
+
+                    Assert.Equal("/signrequest?vkntckn=" + Stand.Vkn, Assert.Single(seen));
+                    Assert.NotNull(dialog);
+                    Assert.Contains("Bekleyen imza isteği: 1", dialog);
+                }
+            }
+            finally
+            {
+                Settings.Default["SignApiEndpoint"] = before;
             }
         }
     }
