@@ -138,8 +138,6 @@ public class SignatureProvider
             return _session.Sign(_mechanism, _privateKey, rgb.Skip(separator + 1).ToArray());
         }
 
-        public override byte[] EncryptValue(byte[] rgb) => throw new NotSupportedException();
-
         public override RSAParameters ExportParameters(bool includePrivateParameters)
         {
             if (includePrivateParameters)

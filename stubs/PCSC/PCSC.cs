@@ -8,16 +8,15 @@ using System.Text;
 
 namespace PCSC
 {
-    public enum SCardScope { User = 0, Terminal = 1, System = 2 }
+    public enum SCardScope { System = 2 }
 
-    public enum SCardShareMode { Exclusive = 1, Shared = 2, Direct = 3 }
+    public enum SCardShareMode { Shared = 2 }
 
-    [Flags]
-    public enum SCardProtocol { Unset = 0, T0 = 1, T1 = 2, Any = T0 | T1 }
+    public enum SCardProtocol { Any = 3 }
 
     public enum SCardAttribute { AtrString = 0x90303 }
 
-    public enum SCardReaderDisposition { Leave = 0, Reset = 1, Unpower = 2, Eject = 3 }
+    public enum SCardReaderDisposition { Leave = 0 }
 
     public enum SCardError : uint
     {
