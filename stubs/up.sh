@@ -10,7 +10,7 @@ export TOKEN_LABEL=MaliMuhur TOKEN_PIN=123456 TOKEN_SO_PIN=12345678 TOKEN_VKN=12
 STUBS_PIDS=()
 
 stubs_down() {
-    [ ${#STUBS_PIDS[@]} -gt 0 ] && kill "${STUBS_PIDS[@]}" 2>/dev/null
+    [ ${#STUBS_PIDS[@]} -gt 0 ] && kill "${STUBS_PIDS[@]}" 2>/dev/null && wait "${STUBS_PIDS[@]}" 2>/dev/null
     STUBS_PIDS=()
 }
 
@@ -53,6 +53,6 @@ if [ "${STUBS_CARD:-0}" = 1 ]; then
 fi
 
 for _ in $(seq 50); do
-    [ -S "$STUBS_RUN/p11kit.sock" ] && grep -q "server stand-in" "$STUBS_RUN/server.log" && break
+    [ -S /run/pcscd/pcscd.comm ] && [ -S "$STUBS_RUN/p11kit.sock" ] && grep -q "server stand-in" "$STUBS_RUN/server.log" && break
     sleep 0.2
 done

@@ -21,17 +21,23 @@ namespace RemoteSignClient.Tests
         private static async Task<string> SignWithPin(string vkn, string pin)
         {
             var requests = await new SignRequestService().GetPendingRequestsAsync(vkn);
-            using (var form = new frmSignList(requests, TokenCertificate))
+            var certificate = TokenCertificate;
+            string status = null;
+            Stand.OnUiThread(() =>
             {
-                Control Field(string name) => (Control)typeof(frmSignList).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                Field("txtPin").Text = pin;
-                // The form's awaits come back through the WinForms message loop, pumped here.
-                Task signing = form.SignAndSendAsync();
-                while (!signing.IsCompleted)
-                    Application.DoEvents();
-                await signing;
-                return Field("lblStatus").Text;
-            }
+                using (var form = new frmSignList(requests, certificate))
+                {
+                    Control Field(string name) => (Control)typeof(frmSignList).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    Field("txtPin").Text = pin;
+                    // The form's awaits come back through the WinForms message loop, pumped here.
+                    Task signing = form.SignAndSendAsync();
+                    while (!signing.IsCompleted)
+                        Application.DoEvents();
+                    signing.GetAwaiter().GetResult();
+                    status = Field("lblStatus").Text;
+                }
+            });
+            return status;
         }
 
         private static async Task<int> Pending(string vkn) => (await new SignRequestService().GetPendingRequestsAsync(vkn)).Count;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Threading;
 using Mono.Security.X509;
@@ -25,6 +27,38 @@ namespace RemoteSignClient.Tests
             while (!File.Exists(Path.Combine(dir.FullName, "RemoteSignClient.sln")))
                 dir = dir.Parent;
             return dir.FullName;
+        }
+
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        /// <summary>
+        /// Runs forms on one thread, as the program's UI thread does: Mono's WinForms sends every
+        /// await's continuation to the thread that first made a form.
+        /// </summary>
+        public static void OnUiThread(Action action)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    try { action(); }
+                    catch (Exception e) { error = e; }
+                    done.Set();
+                });
+                done.Wait();
+            }
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         public static byte[] MakeCertificate(string subject, DateTime notAfter, params X509Extension[] extensions)

@@ -72,21 +72,24 @@ namespace RemoteSignClient.Tests
         [Fact]
         public void Mdi_SlidesInAtRightEdgeAndCloseButtonClosesIt()
         {
-            var mdi = new MDI();
-            var area = Screen.PrimaryScreen.WorkingArea;
-            for (int i = 0; i < 100 && mdi.Left != area.Right - 400; i++)
+            Stand.OnUiThread(() =>
             {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-            }
+                var mdi = new MDI();
+                var area = Screen.PrimaryScreen.WorkingArea;
+                for (int i = 0; i < 100 && mdi.Left != area.Right - 400; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(20);
+                }
 
-            Assert.Equal(new System.Drawing.Rectangle(area.Right - 400, area.Top, 400, area.Height), mdi.Bounds);
-            var texts = Texts(mdi);
-            Assert.Contains("MALİ MÜHÜR TERMİNALİ", texts);
-            Assert.Contains(TokenCertificate.SerialNumber, texts);
+                Assert.Equal(new System.Drawing.Rectangle(area.Right - 400, area.Top, 400, area.Height), mdi.Bounds);
+                var texts = Texts(mdi);
+                Assert.Contains("MALİ MÜHÜR TERMİNALİ", texts);
+                Assert.Contains(TokenCertificate.SerialNumber, texts);
 
-            Field<Button>(mdi, "btnClose").PerformClick();
-            Assert.True(mdi.IsDisposed);
+                Field<Button>(mdi, "btnClose").PerformClick();
+                Assert.True(mdi.IsDisposed);
+            });
         }
 
         [Fact]
@@ -109,9 +112,13 @@ namespace RemoteSignClient.Tests
                 });
                 try
                 {
-                    var mdi = new MDI();
-                    var texts = Texts(Field<FlowLayoutPanel>(mdi, "flpTokens"));
-                    mdi.Close();
+                    List<string> texts = null;
+                    Stand.OnUiThread(() =>
+                    {
+                        var mdi = new MDI();
+                        texts = Texts(Field<FlowLayoutPanel>(mdi, "flpTokens"));
+                        mdi.Close();
+                    });
 
                     Assert.Contains(new X509Certificate2(der).SerialNumber, texts);
                     Assert.Contains("Geçerli: " + DateTime.Today.ToString("yyyy-MM-dd"), texts);
@@ -134,25 +141,28 @@ namespace RemoteSignClient.Tests
             {
                 using (ServerTests.Answer(200, "[{\"kayit_id\": \"5\", \"musteri_sign_xml\": \"<a/>\"}]", seen))
                 {
-                    var mdi = new MDI();
                     List<string> dialog = null;
-                    var watcher = new Timer { Interval = 50 };
-                    watcher.Tick += (s, e) =>
+                    Stand.OnUiThread(() =>
                     {
-                        var shown = Application.OpenForms.OfType<frmSignList>().FirstOrDefault(f => f.Visible);
-                        if (shown == null) return;
-                        dialog = Texts(shown);
-                        watcher.Stop();
-                        shown.Close();
-                    };
-                    watcher.Start();
-                    typeof(MDI).GetMethod("tmrSignControl_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mdi, new object[] { null, EventArgs.Empty });
-                    for (int i = 0; i < 250 && dialog == null; i++)
-                    {
-                        Application.DoEvents();
-                        System.Threading.Thread.Sleep(20);
-                    }
-                    mdi.Close();
+                        var mdi = new MDI();
+                        var watcher = new Timer { Interval = 50 };
+                        watcher.Tick += (s, e) =>
+                        {
+                            var shown = Application.OpenForms.OfType<frmSignList>().FirstOrDefault(f => f.Visible);
+                            if (shown == null) return;
+                            dialog = Texts(shown);
+                            watcher.Stop();
+                            shown.Close();
+                        };
+                        watcher.Start();
+                        typeof(MDI).GetMethod("tmrSignControl_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mdi, new object[] { null, EventArgs.Empty });
+                        for (int i = 0; i < 250 && dialog == null; i++)
+                        {
+                            Application.DoEvents();
+                            System.Threading.Thread.Sleep(20);
+                        }
+                        mdi.Close();
+                    });
 
                     Assert.Equal("/signrequest?vkntckn=" + Stand.Vkn, Assert.Single(seen));
                     Assert.NotNull(dialog);
