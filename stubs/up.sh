@@ -10,7 +10,10 @@ export TOKEN_LABEL=MaliMuhur TOKEN_PIN=123456 TOKEN_SO_PIN=12345678 TOKEN_VKN=12
 STUBS_PIDS=()
 
 stubs_down() {
-    [ ${#STUBS_PIDS[@]} -gt 0 ] && kill "${STUBS_PIDS[@]}" 2>/dev/null && wait "${STUBS_PIDS[@]}" 2>/dev/null
+    if [ ${#STUBS_PIDS[@]} -gt 0 ]; then
+        kill "${STUBS_PIDS[@]}" 2>/dev/null
+        wait "${STUBS_PIDS[@]}" 2>/dev/null || true
+    fi
     STUBS_PIDS=()
 }
 
