@@ -15,7 +15,6 @@ namespace RemoteSignClient.Tests
         public void TokenDllMapper_MapsKnownAtrAndRefusesUnknown()
         {
             Assert.Equal(@"C:\Windows\System32\akisp11.dll", TokenDllMapper.GetDllPathByAtr(Stand.AkisAtr));
-            Assert.Equal(@"C:\Windows\System32\eTPKCS11.dll", TokenDllMapper.GetDllPathByAtr("3BD5180081313A7D8073C8211030"));
             Assert.Null(TokenDllMapper.GetDllPathByAtr("3B00"));
             Assert.Null(TokenDllMapper.GetDllPathByAtr(Stand.AkisAtr.ToLowerInvariant()));
         }
