@@ -59,7 +59,7 @@ public static class CertificateHelper
                             NotAfter = cert.NotAfter,
                             RawData = certBytes,
                             KeyUsageText = CertificateHelper.GetKeyUsageText(cert),
-                            slotId = Convert.ToInt16(slot.SlotId)
+                            slotId = Convert.ToInt32(slot.SlotId)
                         });
                     }
                 }

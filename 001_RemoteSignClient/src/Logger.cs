@@ -16,8 +16,15 @@ public static class Logger
     static Logger()
     {
         _logDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
-        if (!Directory.Exists(_logDirectory))
-            Directory.CreateDirectory(_logDirectory);
+        try
+        {
+            if (!Directory.Exists(_logDirectory))
+                Directory.CreateDirectory(_logDirectory);
+        }
+        catch
+        {
+            // Klasör açılamazsa yazmalar Write içinde yutulur
+        }
         string _logFileName = $"log_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
         _logFilePath = Path.Combine(_logDirectory, _logFileName);
     }

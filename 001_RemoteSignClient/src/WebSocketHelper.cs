@@ -22,17 +22,26 @@ public class WebSocketHelper
     public async Task ConnectAsync(string serialNumber)
     {
         // This check and the later store are not atomic; two concurrent calls for one serial can
-        // both connect, and the later one replaces the first socket.
+        // both connect, and the later one keeps the first socket and disposes its own.
         if (_sockets.ContainsKey(serialNumber))
             return;  // zaten bağlıysa tekrar bağlanma
 
         var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri(_uri), CancellationToken.None);
+        try
+        {
+            await ws.ConnectAsync(new Uri(_uri), CancellationToken.None);
 
-        byte[] data = Encoding.UTF8.GetBytes(serialNumber);
-        await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, CancellationToken.None);
+            byte[] data = Encoding.UTF8.GetBytes(serialNumber);
+            await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        catch
+        {
+            ws.Dispose();
+            throw;
+        }
 
-        _sockets[serialNumber] = ws;
+        if (!_sockets.TryAdd(serialNumber, ws))
+            ws.Dispose();
     }
 
     public void Disconnect(string serialNumber)

@@ -42,6 +42,29 @@ namespace RemoteSignClient.Tests
             }
         }
 
+        private static void LogOnce() => Logger.Info("HelperTests", "log klasörü yok");
+
+        [Fact]
+        public void Logger_WithoutItsFolder_DropsTheEntryAndDoesNotThrow()
+        {
+            // A file named "log" where the log folder would be made, in a domain based there.
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "log"), "");
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe")))
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            var domain = AppDomain.CreateDomain("log", null, new AppDomainSetup { ApplicationBase = dir });
+            try
+            {
+                domain.DoCallBack(LogOnce);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void GetKeyUsageText_DigitalSignatureCodeSigningOrNeither()
         {

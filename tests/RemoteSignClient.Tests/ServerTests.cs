@@ -87,6 +87,7 @@ namespace RemoteSignClient.Tests
             Assert.Equal(DependencyStatus.Error, down.Status);
             Assert.StartsWith("Sertifika deposu güncellenirken hata oluştu: ", down.Message);
             Assert.NotNull(down.Exception);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Stand.Root, "stubs", "server", "SertifikaDeposu.svt")), File.ReadAllBytes(depot));
         }
 
         [Fact]

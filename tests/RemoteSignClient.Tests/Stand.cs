@@ -105,7 +105,7 @@ namespace RemoteSignClient.Tests
             WaitForReaders(0);
         }
 
-        private static void WaitForReaders(int count)
+        internal static void WaitForReaders(int count)
         {
             for (int i = 0; i < 50 && SmartCardHelper.GetAllReaderAtrValues().Count != count; i++)
                 Thread.Sleep(200);

@@ -93,6 +93,36 @@ namespace RemoteSignClient.Tests
         }
 
         [Fact]
+        public void Mdi_TokenSeenInTwoReadersIsShownAndListedOnce()
+        {
+            var second = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", System.IO.Path.Combine(Stand.Root, "stubs", "token", "card.py") + " 35964") { UseShellExecute = false });
+            try
+            {
+                Card.WaitForReaders(2);
+                List<string> texts = null;
+                int cards = 0, certificates = 0;
+                Stand.OnUiThread(() =>
+                {
+                    var mdi = new MDI();
+                    texts = Texts(Field<FlowLayoutPanel>(mdi, "flpTokens"));
+                    cards = Field<FlowLayoutPanel>(mdi, "flpTokens").Controls.Count;
+                    certificates = Field<List<CertificateHelper.CertInfo>>(mdi, "_connectedCertificates").Count;
+                    mdi.Close();
+                });
+
+                Assert.Contains(TokenCertificate.SerialNumber, texts);
+                Assert.Equal(1, cards);
+                Assert.Equal(1, certificates);
+            }
+            finally
+            {
+                second.Kill();
+                second.WaitForExit();
+                Card.WaitForReaders(1);
+            }
+        }
+
+        [Fact]
         public void Mdi_CertificateEndingLaterTodayIsShownValid()
         {
             var factories = new Pkcs11InteropFactories();

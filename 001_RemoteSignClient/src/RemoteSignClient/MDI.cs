@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Net.Http;
 using System.Windows.Forms;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using RemoteSignClient.Helper;
 using RemoteSignClient.Models;
@@ -320,8 +321,9 @@ namespace RemoteSignClient
         {
             Logger.Info("MDI.LoadListPanel", "Token listesi yenileniyor.");
 
-            // This also removes the designer's pnlNoTokens; the no-token card shown afterwards is
-            // built by CreateNoTokenPanel.
+            // This also removes and disposes the designer's pnlNoTokens; the no-token card shown
+            // afterwards is built by CreateNoTokenPanel.
+            foreach (Control old in flpTokens.Controls.Cast<Control>().ToList()) old.Dispose();
             flpTokens.Controls.Clear();
             _connectedCertificates = new List<CertificateHelper.CertInfo>();
             HashSet<string> duplicateDetection = new HashSet<string>();
@@ -352,7 +354,6 @@ namespace RemoteSignClient
                 }
 
                 var certs = CertificateHelper.ListCertificatesWithoutPin(dllPath);
-                flpTokens.Controls.Clear();
                 foreach (var cert in certs)
                 {
                     // The key usage text must match exactly. Certificates with any other usage get
@@ -360,6 +361,7 @@ namespace RemoteSignClient
                     if (cert.KeyUsageText == "Dijital imzalama" && !duplicateDetection.Contains(cert.SerialNumber))
                     {
                         Logger.Info("MDI.LoadListPanel", string.Format("Sertifika bulundu. Serial: {0}, Subject: {1}, slotId: {2}", cert.SerialNumber, cert.Subject, cert.slotId));
+                        duplicateDetection.Add(cert.SerialNumber);
 
                         // WebSocket bağlantısını başlat (eğer daha önce başlatmadıysak)
                         if (!currentConnectedTokens.Contains(cert.SerialNumber))
@@ -506,11 +508,10 @@ namespace RemoteSignClient
             Logger.Info("MDI.LoadListPanel", string.Format("Token listesi dolduruldu. Panel sayısı: {0}, Sertifika sayısı: {1}", flpTokens.Controls.Count, _connectedCertificates.Count));
         }
 
-        private async void FetchAndShowSignRequestsForConnectedTokens()
+        private async Task FetchAndShowSignRequestsForConnectedTokens()
         {
-            // This method is async void, so an exception escaping it would be raised on the UI
-            // thread rather than returned to the timer tick. Everything after the await stays
-            // inside this try.
+            // The timer tick awaits this method, so an exception escaping it would be raised on
+            // the UI thread by the tick. Everything after the await stays inside this try.
             try
             {
 
@@ -564,10 +565,11 @@ namespace RemoteSignClient
 
                     // frm starts as the unshown placeholder from its field, so the first poll
                     // passes this check. A dialog closed after ShowDialog is hidden rather than
-                    // disposed, so later polls keep passing and open a fresh form each time.
+                    // disposed, so later polls keep passing, dispose it and open a fresh form.
                     if (frm != null && !frm.IsDisposed && !frm.Visible)
                     {
                         if (SonLog < DateTime.Now.AddMinutes(-1)) Logger.Info("MDI.FetchAndShowSignRequestsForConnectedTokens", "frmSignList gösteriliyor.");
+                        frm.Dispose();
                         frm = new frmSignList(allRequests, FirstCert);
                         frm.ShowDialog(this);
                     }
@@ -792,11 +794,11 @@ namespace RemoteSignClient
             return card;
         }
 
-        private void tmrSignControl_Tick(object sender, EventArgs e)
+        private async void tmrSignControl_Tick(object sender, EventArgs e)
         {
 
-            // Polling pauses while the sign list dialog is visible and resumes on the first tick
-            // after it closes.
+            // Polling pauses while a poll, and the sign list dialog it opens, is under way; the
+            // timer starts again when it ends.
             if (frm != null && !frm.IsDisposed && frm.Visible)
             {
 
@@ -805,7 +807,7 @@ namespace RemoteSignClient
             {
                 tmrSignControl.Stop();
                 tmrSignControl.Enabled = false;
-                FetchAndShowSignRequestsForConnectedTokens();
+                await FetchAndShowSignRequestsForConnectedTokens();
                 tmrSignControl.Start();
                 tmrSignControl.Enabled = true;
 

@@ -152,10 +152,9 @@ namespace RemoteSignClient.Helper
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return false;
-                    // Exit codes 0 and 1 both count as present; a missing executable instead
-                    // throws and returns false.
-                    p.WaitForExit(3000);
-                    return p.ExitCode == 0 || p.ExitCode == 1;
+                    // Exit codes 0 and 1 both count as present, as does a process still running
+                    // after three seconds; a missing executable instead throws and returns false.
+                    return !p.WaitForExit(3000) || p.ExitCode == 0 || p.ExitCode == 1;
                 }
             }
             catch
@@ -233,10 +232,12 @@ namespace RemoteSignClient.Helper
 
                 using (var client = new WebClient())
                 {
-                    // DownloadFile overwrites the existing store file on every call, so this
-                    // always fetches a fresh copy.
-                    client.DownloadFile(SertifikaDeposuUrl, depoDosyasi);
+                    // A fresh copy is downloaded beside the store file on every call and replaces
+                    // it only once complete, so a failed download leaves the old store in place.
+                    client.DownloadFile(SertifikaDeposuUrl, depoDosyasi + ".tmp");
                 }
+                File.Copy(depoDosyasi + ".tmp", depoDosyasi, true);
+                File.Delete(depoDosyasi + ".tmp");
 
                 // The timestamp shown is the local file's write time, i.e. when this download
                 // finished.
