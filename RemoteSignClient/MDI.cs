@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Net.Http;
 using System.Windows.Forms;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using RemoteSignClient.Helper;
 using RemoteSignClient.Models;
 using RemoteSignClient.Properties;

@@ -1,10 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography.X509Certificates;
-using Net.Pkcs11Interop.HighLevelAPI;
-using Net.Pkcs11Interop.Common;
-using Net.Pkcs11Interop.HighLevelAPI41.MechanismParams;
-using System.Security.Cryptography;
-using PCSC;
 
 public static class TokenDllMapper
 {
