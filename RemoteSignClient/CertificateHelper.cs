@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 public static class CertificateHelper
 {
@@ -75,11 +76,8 @@ public static class CertificateHelper
     /// </summary>
     public static string GetKeyUsageText(X509Certificate2 cert)
     {
-        var enumerator = cert.Extensions.GetEnumerator();
-        while (enumerator.MoveNext())
+        foreach (X509Extension ext in cert.Extensions)
         {
-            var ext = enumerator.Current;
-
             if (ext.Oid.Value == "2.5.29.15")
             {
                 X509KeyUsageExtension kuExt = (X509KeyUsageExtension)ext;
@@ -90,10 +88,8 @@ public static class CertificateHelper
             if (ext.Oid.Value == "2.5.29.37")
             {
                 X509EnhancedKeyUsageExtension ekuExt = (X509EnhancedKeyUsageExtension)ext;
-                var eekEnumerator = ekuExt.EnhancedKeyUsages.GetEnumerator();
-                while (eekEnumerator.MoveNext())
+                foreach (Oid eku in ekuExt.EnhancedKeyUsages)
                 {
-                    var eku = eekEnumerator.Current;
                     if (eku.Value == "1.3.6.1.5.5.7.3.3")
                         return "Dijital imzalama (EKU)";
                 }
