@@ -25,8 +25,8 @@ public static class Logger
         {
             // Klasör açılamazsa yazmalar Write içinde yutulur
         }
-        string _logFileName = $"log_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
-        _logFilePath = Path.Combine(_logDirectory, _logFileName);
+        string logFileName = $"log_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
+        _logFilePath = Path.Combine(_logDirectory, logFileName);
     }
 
     /// <summary>
