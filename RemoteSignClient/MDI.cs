@@ -314,7 +314,7 @@ namespace RemoteSignClient
             }
         }
 
-        // Yeni: Token’ı listeleyip, VKN/TCKN’yi hem panelde hem de _connectedCertificates içinde saklıyoruz
+        // Token’ı listeleyip, VKN/TCKN’yi hem panelde hem de _connectedCertificates içinde saklıyoruz
         private void LoadListPanel()
         {
             Logger.Info("MDI.LoadListPanel", "Token listesi yenileniyor.");
@@ -420,7 +420,7 @@ namespace RemoteSignClient
 
                         var lblName = new Label
                         {
-                            Text = displayName ?? displayName,
+                            Text = displayName,
                             Font = new Font("Segoe UI", 9F),
                             ForeColor = Color.LightGray,
                             Location = new Point(55, 35),
@@ -437,12 +437,12 @@ namespace RemoteSignClient
                             Size = new Size(50, 15)
                         };
 
-                        var lblSerialNoh = new Label
+                        var lblSerialNoValue = new Label
                         {
                             Text = cert.SerialNumber.Substring(Math.Max(0, cert.SerialNumber.Length - 10)),
                             Font = new Font("Segoe UI", 8F),
                             ForeColor = Color.White,
-                            Location = new Point(110 - 5, 55),
+                            Location = new Point(105, 55),
                             Size = new Size(100, 15)
                         };
                         // The tax number label appears only when one was found in the subject,
@@ -462,7 +462,7 @@ namespace RemoteSignClient
                             Logger.Info("MDI.LoadListPanel", "Token için VKN/TCKN bulundu. Serial: " + cert.SerialNumber + ", VKN/TCKN: " + vkn);
 
                         }
-                        var infoNoUsed = new Label
+                        var lblInfo = new Label
                         {
                             Text = "ℹ️",
                             Font = new Font("Segoe UI", 16F),
@@ -489,8 +489,8 @@ namespace RemoteSignClient
                             lblSerial,
                             lblName,
                             lblSerialNo,
-                            lblSerialNoh,
-                            infoNoUsed,
+                            lblSerialNoValue,
+                            lblInfo,
                             lblValidity
                         });
 
@@ -514,14 +514,14 @@ namespace RemoteSignClient
             {
 
                 HashSet<string> vknSet = new HashSet<string>();
-                CertificateHelper.CertInfo FirstCert = new CertificateHelper.CertInfo();
+                CertificateHelper.CertInfo firstCert = new CertificateHelper.CertInfo();
 
                 foreach (var cert in _connectedCertificates)
                 {
-                    FirstCert = cert;
+                    firstCert = cert;
                     string vkn = ExtractVknFromSubject(cert.Subject);
                     // Only the first certificate in _connectedCertificates is examined, because
-                    // both branches break. FirstCert is therefore that certificate and vknSet
+                    // both branches break. firstCert is therefore that certificate and vknSet
                     // holds at most one tax number. If its subject yields no tax number, this tick
                     // fetches nothing.
                     if (string.IsNullOrWhiteSpace(vkn)) break;
@@ -568,7 +568,7 @@ namespace RemoteSignClient
                     {
                         if (SonLog < DateTime.Now.AddMinutes(-1)) Logger.Info("MDI.FetchAndShowSignRequestsForConnectedTokens", "frmSignList gösteriliyor.");
                         frm.Dispose();
-                        frm = new frmSignList(allRequests, FirstCert);
+                        frm = new frmSignList(allRequests, firstCert);
                         frm.ShowDialog(this);
                     }
                 }
