@@ -96,7 +96,7 @@ namespace RemoteSignClient.Helper
                 {
                     if (subKey == null) return false;
                     var javaHome = subKey.GetValue("JavaHome") as string;
-                    return !string.IsNullOrEmpty(javaHome) && System.IO.Directory.Exists(javaHome);
+                    return !string.IsNullOrEmpty(javaHome) && Directory.Exists(javaHome);
                 }
             }
         }

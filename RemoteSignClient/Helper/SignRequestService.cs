@@ -17,10 +17,10 @@ namespace RemoteSignClient.Helper
         // Reuse a single client instance to avoid socket exhaustion
         // (each `using` spawns a new HttpClient and disposes it).
         // Create a custom handler so Windows authentication is used.
-        private static System.Net.Http.HttpClient CreateHttpClient()
+        private static HttpClient CreateHttpClient()
         {
             // Ensure modern TLS versions are enabled (some servers require TLS1.2 explicitly)
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             var handler = new HttpClientHandler
             {
