@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the program as its users do: the starter (002) launches the client (001), here under Mono,
+# Starts the program as its users do: the starter launches the client, here under Mono,
 # inside Xvfb when there is no display, with the stand-ins of stubs/ up (stubs/up.sh) until the
 # client's window is closed.
 set -e
